@@ -1,0 +1,19 @@
+using System;
+using System.Windows.Forms;
+
+namespace AI_BUDDY
+{
+    /// <summary>
+    /// A handle with its style, extended style and bounds, stored as plain numbers.
+    /// </summary>
+    internal struct GuestPlacement
+    {
+        public IntPtr Handle;
+        public IntPtr Style;
+        public IntPtr ExStyle;
+        public int Left;
+        public int Top;
+        public int Width;
+        public int Height;
+    }
+}
