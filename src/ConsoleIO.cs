@@ -149,7 +149,7 @@ internal static class ConsoleIO
                 input = CreateFile("CONIN$", GenericRead | GenericWrite, FileShareRead | FileShareWrite, nint.Zero, OpenExisting, 0, nint.Zero);
                 // CreateFile reports failure as -1 (INVALID_HANDLE_VALUE), and zero is checked as
                 // well. On either, the finally block still detaches before the next candidate.
-                if (output == nint.Zero || output == new nint(-1) || input == nint.Zero || input == new nint(-1))
+                if (output == nint.Zero || output == (nint)(-1) || input == nint.Zero || input == (nint)(-1))
                 {
                     continue;
                 }
@@ -188,11 +188,11 @@ internal static class ConsoleIO
             }
             finally
             {
-                if (output != nint.Zero && output != new nint(-1))
+                if (output != nint.Zero && output != (nint)(-1))
                 {
                     CloseHandle(output);
                 }
-                if (input != nint.Zero && input != new nint(-1))
+                if (input != nint.Zero && input != (nint)(-1))
                 {
                     CloseHandle(input);
                 }
@@ -220,7 +220,7 @@ internal static class ConsoleIO
             nint output = CreateFile("CONOUT$", GenericRead | GenericWrite, FileShareRead | FileShareWrite, nint.Zero, OpenExisting, 0, nint.Zero);
             try
             {
-                if (output == nint.Zero || output == new nint(-1) ||
+                if (output == nint.Zero || output == (nint)(-1) ||
                     !GetConsoleScreenBufferInfo(output, out ScreenBufferInfo info))
                 {
                     continue;
@@ -255,7 +255,7 @@ internal static class ConsoleIO
             }
             finally
             {
-                if (output != nint.Zero && output != new nint(-1))
+                if (output != nint.Zero && output != (nint)(-1))
                 {
                     CloseHandle(output);
                 }
@@ -283,7 +283,7 @@ internal static class ConsoleIO
             nint input = CreateFile("CONIN$", GenericRead | GenericWrite, FileShareRead | FileShareWrite, nint.Zero, OpenExisting, 0, nint.Zero);
             try
             {
-                if (input == nint.Zero || input == new nint(-1))
+                if (input == nint.Zero || input == (nint)(-1))
                 {
                     continue;
                 }
@@ -292,7 +292,7 @@ internal static class ConsoleIO
             }
             finally
             {
-                if (input != nint.Zero && input != new nint(-1))
+                if (input != nint.Zero && input != (nint)(-1))
                 {
                     CloseHandle(input);
                 }

@@ -131,6 +131,9 @@ internal sealed class ProjectSettings
 					continue;
 				}
 
+				// Keys are written as "- Key: value" bullets; the bullet is not part of the key.
+				if (line.StartsWith("- ", StringComparison.Ordinal))
+					line = line[2..].TrimStart();
 				int colon = line.IndexOf(':');
 				// A colon at the start leaves no key, so such lines are skipped.
 				if (colon <= 0 || line.StartsWith("#", StringComparison.Ordinal) || line.StartsWith("-", StringComparison.Ordinal))
