@@ -13,7 +13,8 @@ bash "$root/stubs/build.sh"
 dotnet build -c Release -nologo -v q "$root/src"
 export PATH="$root/stubs/bin:$HOME/.dotnet/tools:$PATH"
 export LD_LIBRARY_PATH="$root/stubs/lib${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
-command -v pwsh >/dev/null || dotnet tool install --global PowerShell --version 7.6.10
+command -v pwsh >/dev/null || dotnet tool install --global PowerShell --version 7.6.10 \
+    || echo "PowerShell was not installed: the Setup tab's script windows will not open." >&2
 
 mkdir -p "$state"
 if [ ! -f "$state/smtp.crt" ]; then

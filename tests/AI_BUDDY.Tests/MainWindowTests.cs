@@ -67,6 +67,11 @@ public class MainWindowTests
         Assert.False(editor.IsDirty);
         Assert.Equal("one" + Environment.NewLine + "two" + Environment.NewLine + "three", File.ReadAllText(path));
 
+        File.WriteAllText(path, "changed\r\nelsewhere");
+        Find<Button>(editor, "btnEditorReload").PerformClick();
+        Assert.Equal("changed\nelsewhere", text.Text);
+        Assert.False(editor.IsDirty);
+
         using FileEditorTab created = new(folders.Root + "/missing.md", "New", templateWhenMissing: "# new");
         Assert.True(created.IsDirty);
         Assert.Equal("# new", Find<RichTextBox>(created, "rtfEditor").Text);

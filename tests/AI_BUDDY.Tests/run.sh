@@ -3,6 +3,7 @@
 # folder of their own, so nothing they write reaches the user's settings.
 set -euo pipefail
 root=$(cd "$(dirname "$0")/../.." && pwd)
+export HOME="${HOME:-$(getent passwd "$(id -u)" | cut -d: -f6)}"
 bash "$root/stubs/build.sh"
 export LD_LIBRARY_PATH="$root/stubs/lib${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 export PATH="$root/stubs/bin:$PATH"
