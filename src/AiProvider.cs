@@ -100,7 +100,9 @@ internal sealed class AiProvider : IAiProvider
         }
         if (!string.IsNullOrWhiteSpace(initialPrompt))
         {
-            arguments.Add(ProviderText.QuoteArgument(initialPrompt!));
+            // cmd.exe ends the command at a line break, so lines are joined as ConsoleIO types them.
+            string oneLine = initialPrompt!.Replace("\r\n", "\n").Replace('\r', '\n').Replace("\n", " | ");
+            arguments.Add(ProviderText.QuoteArgument(oneLine));
         }
         return string.Join(" ", arguments);
     }

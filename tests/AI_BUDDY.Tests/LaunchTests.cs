@@ -31,7 +31,7 @@ public class LaunchTests
         using TestFolders folders = new();
         string project = folders.Folder("robot");
         string child = folders.Folder("robot firmware");
-        ConsoleLaunch launch = ConsoleLaunch.Start(AiProvider.Claude, project, "Fix the build", 20, 7, "Claude 7",
+        ConsoleLaunch launch = ConsoleLaunch.Start(AiProvider.Claude, project, "Fix the build\r\nthen test", 20, 7, "Claude 7",
                                                    trustedFolder: true, [child, folders.Root + "/gone"]);
         try
         {
@@ -39,7 +39,7 @@ public class LaunchTests
             Assert.StartsWith("AB", launch.TitleToken);
             var (commandLine, environment) = Started(launch.HostProcess);
             Assert.Contains("/K title " + launch.TitleToken + " && ", commandLine);
-            Assert.EndsWith("claude.cmd --dangerously-skip-permissions Fix the build --add-dir " + child + " ", commandLine);
+            Assert.EndsWith("claude.cmd --dangerously-skip-permissions Fix the build | then test --add-dir " + child + " ", commandLine);
             Assert.DoesNotContain("gone", commandLine);
             Assert.Equal("7", environment["AI_BUDDY_SESSION"]);
             Assert.Equal("Claude 7", environment["AI_BUDDY_TAB"]);
