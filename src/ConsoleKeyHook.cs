@@ -33,9 +33,6 @@ internal static class ConsoleKeyHook
     [DllImport("user32.dll")]
     private static extern bool GetGUIThreadInfo(uint threadId, ref GuiThreadInfo info);
 
-    [DllImport("user32.dll")]
-    private static extern short GetKeyState(int virtualKey);
-
     // PostMessage, not SendMessage: the hook must return without waiting on
     // the form's GUI thread.
     [DllImport("user32.dll")]
@@ -48,6 +45,12 @@ internal static class ConsoleKeyHook
     private static HookProc? _proc;
     private static nint _hook;
     private static nint _form;
+
+    // Only this hook thread touches these. Windows' key state is stale here and misses the
+    // modifiers this hook swallows, so Alt and Ctrl are followed from the hook's own keys.
+    private static bool _alt;
+    private static bool _control;
+    private static readonly HashSet<int> Passed = new();
 
     public static void Install(nint formHandle)
     {
@@ -122,6 +125,12 @@ internal static class ConsoleKeyHook
             return CallNextHookEx(_hook, code, wParam, lParam);
         }
 
+        // The first field of KBDLLHOOKSTRUCT is the virtual key code.
+        int virtualKey = Marshal.ReadInt32(lParam);
+        if (virtualKey is 0x12 or 0xA4 or 0xA5) _alt = down; // Alt, left and right
+        if (virtualKey is 0x11 or 0xA2 or 0xA3) _control = down; // Ctrl, left and right
+        bool upOfPassed = up && Passed.Remove(virtualKey);
+
         nint focused = FocusedWindow();
         bool ours;
         lock (Gate)
@@ -133,13 +142,12 @@ internal static class ConsoleKeyHook
             return CallNextHookEx(_hook, code, wParam, lParam);
         }
 
-        // The first field of KBDLLHOOKSTRUCT is the virtual key code.
-        int virtualKey = Marshal.ReadInt32(lParam);
-
-        // The guest's own keys go to it. An up reaches it too, so it never
-        // gets a key-down it never saw the end of.
-        if (PassThrough(virtualKey))
+        // The guest's own keys go to it. The up of a passed down reaches it too,
+        // even with the modifier already released, so it never gets a key-down
+        // it never saw the end of.
+        if (down ? PassThrough(virtualKey) : upOfPassed)
         {
+            if (down) Passed.Add(virtualKey);
             return CallNextHookEx(_hook, code, wParam, lParam);
         }
 
@@ -156,10 +164,8 @@ internal static class ConsoleKeyHook
     // by a terminal, so letting them through costs nothing.
     private static bool PassThrough(int virtualKey)
     {
-        bool alt = (GetKeyState(0x12) & 0x8000) != 0;
-        bool control = (GetKeyState(0x11) & 0x8000) != 0;
-        if (alt && virtualKey == 0x73) return true; // F4
-        if (control && virtualKey == 0x09) return true; // Tab
+        if (_alt && virtualKey == 0x73) return true; // F4
+        if (_control && virtualKey == 0x09) return true; // Tab
         return false;
     }
 

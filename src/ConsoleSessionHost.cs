@@ -529,7 +529,7 @@ internal sealed class ConsoleSessionHost : Panel
     }
 
     // Clicks into the tab take the keyboard; left clicks are also passed on
-    // to the console, scaled to device pixels.
+    // to the console.
     protected override void OnMouseDown(MouseEventArgs eventArgs)
     {
         base.OnMouseDown(eventArgs);
@@ -538,10 +538,9 @@ internal sealed class ConsoleSessionHost : Panel
         {
             return;
         }
-        // Mouse coordinates are scaled from 96-DPI units to device pixels. For example, at 144
-        // DPI, X = 100 becomes 150.
-        int pixelX = eventArgs.X * DeviceDpi / 96;
-        int pixelY = eventArgs.Y * DeviceDpi / 96;
+        // Mouse coordinates are already device pixels, the units the console's client area uses.
+        int pixelX = eventArgs.X;
+        int pixelY = eventArgs.Y;
         ConsoleIO.ClickPixel(GuestHandle, pixelX, pixelY);
     }
 
@@ -606,6 +605,8 @@ internal sealed class ConsoleSessionHost : Panel
         }
 
         _captureTimer.Stop();
+        ConsoleKeyHook.Forget(GuestHandle);
+        GuestMouseHook.Forget(GuestHandle);
         GuestHandle = IntPtr.Zero;
         RaiseClosed();
     }

@@ -267,8 +267,9 @@ internal sealed class EmailNotesDialog : Form
     {
         // Commits only when porcelain status lists changes; an empty commit message falls back to
         // "Session notes". The push always runs and sets upstream to origin for the current
-        // branch.
+        // branch. git stands for the path FindGit found, which PATH may not list.
         var script =
+            "Set-Alias git " + ProcessRunner.PsQuote(ToolChecks.FindGit() ?? "git.exe") + "; " +
             "git status --short; " +
             "if (git status --porcelain) { " +
             "$commitMessage = Read-Host 'Commit message (Enter for \"Session notes\")'; " +
@@ -290,6 +291,7 @@ internal sealed class EmailNotesDialog : Form
             // summary reloads once the window closes.
             process.Exited += (_, _) =>
             {
+                process.Dispose();
                 if (IsDisposed)
                     return;
                 BeginInvoke(new Action(RefreshGitSummary));

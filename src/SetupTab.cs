@@ -155,7 +155,7 @@ internal sealed class SetupTab : TabPage
             }
             else if (check.ActionScript is not null)
             {
-                ProcessRunner.RunInPowerShellWindow(check.ActionScript, check.ActionFolder);
+                ProcessRunner.RunInPowerShellWindow(check.ActionScript, check.ActionFolder)?.Dispose();
             }
         }
         catch (Exception exception)

@@ -354,8 +354,8 @@ internal static class ToolChecks
         string script =
             "$gitName = Read-Host 'Your name for git commits'; "
           + "$gitEmail = Read-Host 'Your email for git commits'; "
-          + "git config --global user.name $gitName; "
-          + "git config --global user.email $gitEmail; "
+          + "& " + ProcessRunner.PsQuote(gitExe) + " config --global user.name $gitName; "
+          + "& " + ProcessRunner.PsQuote(gitExe) + " config --global user.email $gitEmail; "
           + "Write-Host 'Saved. Press Refresh on the Setup tab. You can close this window.'";
         return new SetupCheck
         {
@@ -460,8 +460,9 @@ internal static class ToolChecks
         if (!inRepo.Succeeded || inRepo.StdOut.Trim() != "true")
         {
             // The commit takes the global name and email, so it fails until the Git name and email
-            // row is Ok.
-            string makeRepo = "git init; git add -A; git commit -m 'First commit'; "
+            // row is Ok. The found git is called by its path, which PATH may not list.
+            string git = "& " + ProcessRunner.PsQuote(gitExe);
+            string makeRepo = git + " init; " + git + " add -A; " + git + " commit -m 'First commit'; "
                             + "Write-Host 'Press Refresh on the Setup tab. "
                             + "You can close this window.'";
             yield return new SetupCheck

@@ -21,6 +21,8 @@ public class SetupTests
         ], checks.Select(check => check.Label));
         SetupCheck Row(string label) => checks.Single(check => check.Label == label);
         Assert.Equal(SetupState.Ok, Row("Git").State);
+        string callGit = "& " + ProcessRunner.PsQuote(Row("Git").Detail);
+        Assert.Contains(callGit + " config --global user.name $gitName", Row("Git name and email").ActionScript);
         Assert.Equal(SetupState.Ok, Row("Project git repo").State);
         Assert.Equal("https://example.com/robot.git", Row("Project on GitHub").Detail);
         Assert.Equal(SetupState.Ok, Row("Grok CLI").State);
@@ -33,6 +35,7 @@ public class SetupTests
         Assert.Equal(SetupState.Missing, makeRepo.State);
         Assert.Equal("Make git repo", makeRepo.ActionText);
         Assert.Equal(plain, makeRepo.ActionFolder);
+        Assert.StartsWith(callGit + " init; " + callGit + " add -A; ", makeRepo.ActionScript);
     }
 
     [Fact]
