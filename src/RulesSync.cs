@@ -12,10 +12,10 @@ internal static class RulesSync
     /// <summary>Claude Code imports a file named on a line of its own after "@".</summary>
     private static readonly string[] Imports = ["@" + SopCopyName, "@" + ToolsNoteName];
 
-    private static string ClaudeFolder =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".claude");
+    private static string ClaudeFolder => Path.GetDirectoryName(ClaudeMemoryPath)!;
 
-    public static string ClaudeMemoryPath => Path.Combine(ClaudeFolder, "CLAUDE.md");
+    /// <summary>Claude's global memory file, the same file as its global SOP row.</summary>
+    public static string ClaudeMemoryPath => AiProvider.Claude.HomeRulesPath!;
 
     private static string ToolsNote =>
         "# AI_BUDDY tools" + Environment.NewLine + Environment.NewLine
