@@ -1,6 +1,5 @@
 using System.Runtime.InteropServices;
 using System.Text;
-using AI_BUDDY;
 
 namespace AI_BUDDY;
 
@@ -149,7 +148,7 @@ internal static class ConsoleIO
                 input = CreateFile("CONIN$", GenericRead | GenericWrite, FileShareRead | FileShareWrite, nint.Zero, OpenExisting, 0, nint.Zero);
                 // CreateFile reports failure as -1 (INVALID_HANDLE_VALUE), and zero is checked as
                 // well. On either, the finally block still detaches before the next candidate.
-                if (output == nint.Zero || output == (nint)(-1) || input == nint.Zero || input == (nint)(-1))
+                if (output == nint.Zero || output == -1 || input == nint.Zero || input == -1)
                 {
                     continue;
                 }
@@ -188,11 +187,11 @@ internal static class ConsoleIO
             }
             finally
             {
-                if (output != nint.Zero && output != (nint)(-1))
+                if (output != nint.Zero && output != -1)
                 {
                     CloseHandle(output);
                 }
-                if (input != nint.Zero && input != (nint)(-1))
+                if (input != nint.Zero && input != -1)
                 {
                     CloseHandle(input);
                 }
@@ -220,7 +219,7 @@ internal static class ConsoleIO
             nint output = CreateFile("CONOUT$", GenericRead | GenericWrite, FileShareRead | FileShareWrite, nint.Zero, OpenExisting, 0, nint.Zero);
             try
             {
-                if (output == nint.Zero || output == (nint)(-1) ||
+                if (output == nint.Zero || output == -1 ||
                     !GetConsoleScreenBufferInfo(output, out ScreenBufferInfo info))
                 {
                     continue;
@@ -255,7 +254,7 @@ internal static class ConsoleIO
             }
             finally
             {
-                if (output != nint.Zero && output != (nint)(-1))
+                if (output != nint.Zero && output != -1)
                 {
                     CloseHandle(output);
                 }
@@ -283,7 +282,7 @@ internal static class ConsoleIO
             nint input = CreateFile("CONIN$", GenericRead | GenericWrite, FileShareRead | FileShareWrite, nint.Zero, OpenExisting, 0, nint.Zero);
             try
             {
-                if (input == nint.Zero || input == (nint)(-1))
+                if (input == nint.Zero || input == -1)
                 {
                     continue;
                 }
@@ -292,7 +291,7 @@ internal static class ConsoleIO
             }
             finally
             {
-                if (input != nint.Zero && input != (nint)(-1))
+                if (input != nint.Zero && input != -1)
                 {
                     CloseHandle(input);
                 }

@@ -1,5 +1,4 @@
 using System.Runtime.InteropServices;
-using AI_BUDDY;
 
 namespace AI_BUDDY;
 

@@ -539,9 +539,7 @@ internal sealed class ConsoleSessionHost : Panel
             return;
         }
         // Mouse coordinates are already device pixels, the units the console's client area uses.
-        int pixelX = eventArgs.X;
-        int pixelY = eventArgs.Y;
-        ConsoleIO.ClickPixel(GuestHandle, pixelX, pixelY);
+        ConsoleIO.ClickPixel(GuestHandle, eventArgs.X, eventArgs.Y);
     }
 
     private void ApplyCapturedFont()

@@ -22,21 +22,6 @@ internal static class FrameworkExtensions
         public int ToInt32() => ((IntPtr)value).ToInt32();
     }
 
-    extension(Enumerable)
-    {
-        public static TSource FirstOrDefault<TSource>(IEnumerable<TSource> source, Func<TSource, bool> predicate, TSource defaultValue)
-        {
-            foreach (TSource item in source)
-            {
-                if (predicate(item))
-                {
-                    return item;
-                }
-            }
-            return defaultValue;
-        }
-    }
-
     extension(TextBox textBox)
     {
         /// <summary>

@@ -248,7 +248,7 @@ internal static class GuestWindow
             nint output = CreateFile("CONOUT$", GenericRead | GenericWrite, FileShareReadWrite, nint.Zero, OpenExisting, 0, nint.Zero);
             try
             {
-                if (output == nint.Zero || output == (nint)(-1))
+                if (output == nint.Zero || output == -1)
                 {
                     continue;
                 }
@@ -264,7 +264,7 @@ internal static class GuestWindow
             }
             finally
             {
-                if (output != nint.Zero && output != (nint)(-1))
+                if (output != nint.Zero && output != -1)
                 {
                     CloseHandle(output);
                 }

@@ -50,8 +50,7 @@ namespace AI_BUDDY
             // Prefers the first session other than the current one as the target; with sessions
             // [A, B, C] and current A this picks index 1, and with only the current session it
             // falls back to 0 below.
-            int firstOther = System.Linq.Enumerable.FirstOrDefault(
-                System.Linq.Enumerable.Range(0, sessions.Count), index => index != currentIndex, -1);
+            int firstOther = Enumerable.Range(0, sessions.Count).FirstOrDefault(index => index != currentIndex, -1);
             _cmbTo.SelectedIndex = firstOther >= 0 ? firstOther : (sessions.Count > 0 ? 0 : -1);
             // Copying from defaults to the current session; with no current session it takes the
             // first, and with no sessions both boxes stay at -1.
@@ -197,7 +196,7 @@ namespace AI_BUDDY
             {
                 // Any failure reading the clipboard is swallowed, so the click then does nothing
                 // and the message is left as it was.
-                if (System.Windows.Forms.Clipboard.ContainsText()) Insert(System.Windows.Forms.Clipboard.GetText());
+                if (Clipboard.ContainsText()) Insert(Clipboard.GetText());
             }
             catch (System.Exception)
             {

@@ -1,9 +1,3 @@
-using System.Security.Cryptography.X509Certificates;
-using System.ServiceProcess;
-using System.Text.Json;
-using System.Text.Json.Nodes;
-using System.Windows.Forms;
-
 namespace AI_BUDDY
 {
     /// <summary>
