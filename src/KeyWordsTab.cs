@@ -50,7 +50,7 @@ internal sealed class KeyWordsTab : TabPage
 
         // ReadOnly still allows selecting and copying the text. WordWrap lets long definitions fit
         // the tab width, so only a vertical scroll bar is needed.
-        var txtWord = new TextBox
+        var txtKeyWords = new TextBox
         {
             Name = "txtKeyWords",
             Dock = DockStyle.Fill,
@@ -61,6 +61,6 @@ internal sealed class KeyWordsTab : TabPage
             Text = DefinitionText,
         };
 
-        Controls.Add(txtWord);
+        Controls.Add(txtKeyWords);
     }
 }

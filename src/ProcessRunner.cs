@@ -111,17 +111,17 @@ internal static class ProcessRunner
 		string machine = Environment.GetEnvironmentVariable("PATH", EnvironmentVariableTarget.Machine) ?? "";
 		string user = Environment.GetEnvironmentVariable("PATH", EnvironmentVariableTarget.User) ?? "";
 		string current = Environment.GetEnvironmentVariable("PATH") ?? "";
-		List<string> seen = [];
-		HashSet<string> unique = new(StringComparer.OrdinalIgnoreCase);
+		List<string> entries = [];
+		HashSet<string> seen = new(StringComparer.OrdinalIgnoreCase);
 
 		foreach (string entry in $"{machine}{Path.PathSeparator}{user}{Path.PathSeparator}{current}".Split(Path.PathSeparator))
 		{
 			string trimmed = entry.Trim();
-			if (trimmed.Length > 0 && unique.Add(trimmed))
-				seen.Add(trimmed);
+			if (trimmed.Length > 0 && seen.Add(trimmed))
+				entries.Add(trimmed);
 		}
 
-		return string.Join(Path.PathSeparator, seen);
+		return string.Join(Path.PathSeparator, entries);
 	}
 
 	/// <summary>

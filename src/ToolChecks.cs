@@ -144,15 +144,15 @@ internal static class ToolChecks
                                     "Programs", "Python");
         foreach (string version in new[] { "Python312", "Python311", "Python310", "Python39" })
         {
-            string machine = Path.Combine(local, version, "python.exe");
-            if (File.Exists(machine))
+            string perUser = Path.Combine(local, version, "python.exe");
+            if (File.Exists(perUser))
             {
-                return machine;
+                return perUser;
             }
-            string fallback = Path.Combine(ProgramFiles, version, "python.exe");
-            if (File.Exists(fallback))
+            string machineWide = Path.Combine(ProgramFiles, version, "python.exe");
+            if (File.Exists(machineWide))
             {
-                return fallback;
+                return machineWide;
             }
         }
 

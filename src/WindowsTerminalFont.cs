@@ -87,23 +87,23 @@ internal static class WindowsTerminalFont
             var list = GetProfileList(root);
             // Matches by GUID or by name, so a profile the user renamed or re-created by hand is
             // reused rather than duplicated.
-            var my = FindMyAiProfile(list);
-            if (my == null)
+            var profile = FindOwnProfile(list);
+            if (profile == null)
             {
-                my = new JsonObject
+                profile = new JsonObject
                 {
                     ["guid"] = ProfileGuid,
                     ["name"] = ProfileName,
                     ["hidden"] = true,
                 };
-                list.Add(my);
+                list.Add(profile);
             }
 
-            var font = my["font"] as JsonObject;
+            var font = profile["font"] as JsonObject;
             if (font == null)
             {
                 font = new JsonObject();
-                my["font"] = font;
+                profile["font"] = font;
             }
 
             font["size"] = fontPoints;
@@ -113,13 +113,12 @@ internal static class WindowsTerminalFont
 
             // Reapplied on every call, so edits to these two keys in the terminal's settings are
             // overwritten.
-            my["hidden"] = true;
-            my["closeOnExit"] = "always";
+            profile["hidden"] = true;
+            profile["closeOnExit"] = "always";
 
             // The whole file is rewritten from the parsed tree; any comments in the original
             // settings.json are not carried over.
-            var json = root.ToJsonString(JsonWrite);
-            File.WriteAllText(path, json);
+            File.WriteAllText(path, root.ToJsonString(JsonWrite));
             return true;
         }
         catch
@@ -148,14 +147,14 @@ internal static class WindowsTerminalFont
             return created;
         }
 
-        var root = new JsonObject();
+        var profilesObject = new JsonObject();
         var emptyList = new JsonArray();
-        root["list"] = emptyList;
-        rootObject["profiles"] = root;
+        profilesObject["list"] = emptyList;
+        rootObject["profiles"] = profilesObject;
         return emptyList;
     }
 
-    private static JsonObject? FindMyAiProfile(JsonArray list)
+    private static JsonObject? FindOwnProfile(JsonArray list)
     {
         foreach (var item in list)
         {
